@@ -123,7 +123,7 @@ namespace BillyCommando
                             throw new FormatException("unknown record " + f[0]);
                     }
                 }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException)
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
                 {
                     throw new FormatException($"line {line}: {e.Message}");
                 }
