@@ -73,7 +73,8 @@ for (int frame = 0; frame <= 360; frame++)
 
 skins.ApplySkin(0);
 Engine.Frame(dt);
-Console.WriteLine($"Default skin: Billy {(Find("BillyKid").gameObject.activeSelf ? "still shown" : "hidden")}, " +
+var billyRoot = Find("BillyKid");
+Console.WriteLine($"Default skin: Billy {(billyRoot && billyRoot.gameObject.activeSelf ? "still shown" : "hidden")}, " +
     $"Commando's mesh {(commandoMesh.sharedMesh == originalMesh ? "back" : "missing")}, portrait {characterBody.portraitIcon.name}" +
     $"{(characterBody.portraitIcon == originalPortrait ? " (the original)" : "")}, muzzles " +
     $"{(muzzleNames.Select(Find).Select(m => m.localPosition).SequenceEqual(muzzleRest) ? "back" : "moved")}, item display {(itemRenderer.enabled ? "on" : "off")}");
