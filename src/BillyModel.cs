@@ -415,7 +415,7 @@ namespace BillyCommando
                 uArm.Any(x => !x) || lArm.Any(x => !x) || vHand.Any(x => !x))
             { Plugin.Log.LogError("Commando rig not recognised, Billy cannot be shown. Send the BepInEx log to the mod author."); return false; }
 
-            Vector3 P(string cg) => data.Bones[data[cg]].Pos;
+            Vector3 P(string bone) => data.Bones[data[bone]].Pos;
 
             // Without a stomach bone, the chest's parent is used unless it is the pelvis, then the
             // chest itself.
@@ -423,11 +423,11 @@ namespace BillyCommando
 
             // Billy's facing comes from the Commando's bind pose: the hips give left-right,
             // pelvis to head gives up.
-            Vector3 l1 = BindPos(vHip[1]) - BindPos(vHip[0]);
-            Vector3 u1 = BindPos(head) - BindPos(pelvis);
-            Vector3 f1 = Vector3.Cross(l1, u1);
-            u1 = Vector3.Cross(f1, l1);
-            restRot = Quaternion.LookRotation(f1.normalized, u1.normalized);
+            Vector3 left = BindPos(vHip[1]) - BindPos(vHip[0]);
+            Vector3 up = BindPos(head) - BindPos(pelvis);
+            Vector3 forward = Vector3.Cross(left, up);
+            up = Vector3.Cross(forward, left);
+            restRot = Quaternion.LookRotation(forward.normalized, up.normalized);
 
             float vanillaHeight = (BindPos(vShin[0]) - BindPos(vHip[0])).magnitude + (BindPos(vFoot[0]) - BindPos(vShin[0])).magnitude;
             float billyHeight = (P("左ひざ") - P("左足")).magnitude + (P("左足首") - P("左ひざ")).magnitude;
@@ -510,9 +510,9 @@ namespace BillyCommando
                 AddMap(o + "手首", vHand[s],
                     billyDir: P(o + "手首") - P(o + "ひじ"), srcDir: hb - lb);
 
-                Vector3 ub2 = BindPos(vHip[s]), sb = BindPos(vShin[s]), fb = BindPos(vFoot[s]);
+                Vector3 tb = BindPos(vHip[s]), sb = BindPos(vShin[s]), fb = BindPos(vFoot[s]);
                 AddMap(o + "足", vHip[s],
-                    billyDir: P(o + "ひざ") - P(o + "足"), srcDir: sb - ub2);
+                    billyDir: P(o + "ひざ") - P(o + "足"), srcDir: sb - tb);
                 AddMap(o + "ひざ", vShin[s],
                     billyDir: P(o + "足首") - P(o + "ひざ"), srcDir: fb - sb);
 
@@ -527,7 +527,7 @@ namespace BillyCommando
                 handBone[s] = data[o + "手首"]; indexBone[s] = data[o + "人指１"];
                 pinkyBone[s] = data[o + "小指１"]; middleBone[s] = data[o + "中指１"];
 
-                Vector3 hb2 = P(o + "手首"), mb = P(o + "中指１") - hb2, pb = P(o + "小指１") - P(o + "人指１");
+                Vector3 wrist = P(o + "手首"), mb = P(o + "中指１") - wrist, pb = P(o + "小指１") - P(o + "人指１");
                 // Forward runs from the wrist to the middle knuckle, up from the index knuckle
                 // towards the little knuckle.
                 handFrame[s] = Quaternion.LookRotation(mb, pb);
@@ -536,7 +536,7 @@ namespace BillyCommando
                 Vector3 n = Vector3.Cross(mb, pb).normalized;
                 // The thumb tip is on the palm side.
                 int th = data[o + "親指先"];
-                if (th >= 0 && Vector3.Dot(data.Bones[th].Pos - hb2, n) < 0f) n = -n;
+                if (th >= 0 && Vector3.Dot(data.Bones[th].Pos - wrist, n) < 0f) n = -n;
                 // mb is not normalised, so PalmAlong is a fraction of the wrist-to-middle-knuckle
                 // length, while n is unit length and PalmDepth is in Billy's units: with mb 0.8
                 // long, the palm sits 0.44 along and 0.25 out.
@@ -759,8 +759,8 @@ namespace BillyCommando
             // Move the centre bone so the mean of Billy's hips lands on the mean of the
             // Commando's hips.
             var animHips = (vHip[0].position + vHip[1].position) * 0.5f;
-            var out_ = (bones[hipBones[0]].position + bones[hipBones[1]].position) * 0.5f;
-            bones[centreBone].position += animHips - out_;
+            var billyHips = (bones[hipBones[0]].position + bones[hipBones[1]].position) * 0.5f;
+            bones[centreBone].position += animHips - billyHips;
 
             if (Plugin.Guns.Value)
             {
