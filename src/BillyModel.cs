@@ -278,7 +278,7 @@ namespace BillyCommando
             m.boneWeights = new BoneWeight[3];
             m.triangles = new int[3];
             // The same bind pose count keeps the renderer's bone array length matching the mesh.
-            m.bindposes = original.bindposes;   // keep the bone count valid
+            m.bindposes = original.bindposes;
             // Copied bounds keep culling as it was.
             m.bounds = original.bounds;
             blanks[original] = m;
@@ -316,8 +316,7 @@ namespace BillyCommando
             // Only skinned renderers are checked here, though HideVanilla rescans all of them.
             foreach (var info in model.baseRendererInfos)
             {
-                var r = info.renderer;
-                if (r is SkinnedMeshRenderer smr && smr.sharedMesh && !smr.sharedMesh.name.EndsWith("_hiddenByBilly"))
+                if (info.renderer is SkinnedMeshRenderer smr && smr.sharedMesh && !smr.sharedMesh.name.EndsWith("_hiddenByBilly"))
                 {
                     HideVanilla();
                     return;
