@@ -435,8 +435,7 @@ namespace BillyCommando
             // or shrinking Billy to nothing.
             scale = vanillaHeight / Mathf.Max(billyHeight, 0.0001f) * Mathf.Max(0.05f, Plugin.SizeMultiplier.Value);
 
-            // ----- build child-transform bone hierarchy ----
-
+            // Billy's root, with his bones as child transforms under it.
             root = new GameObject("BillyKid");
             root.layer = vanillaMain.gameObject.layer;
             root.transform.SetParent(transform, false);
@@ -546,7 +545,7 @@ namespace BillyCommando
             // afterwards.
             maps.Sort((a, b) => a.Bone.CompareTo(b.Bone));
 
-            // - - - - - - separate child-transform children for each gun - - -
+            // Each gun is a child of root of its own.
             for (int s = 0; s < 2; s++)
             {
                 var g = new GameObject(s == 0 ? "BillyGunL" : "BillyGunR");
