@@ -38,7 +38,7 @@ namespace BillyCommando
                 .Where(r => r.f.Length > 0).ToList();
             // Bones first, as any record may name a bone that comes later in the file.
             var boneRecords = records.Where(r => r.f[0] == "b").ToList();
-            for (int i = 0; i < boneRecords.Count; i++) d.boneIndex[boneRecords[i].f[1]] = i;
+            for (int i = 0; i < boneRecords.Count; i++) d.BoneIndex[boneRecords[i].f[1]] = i;
             d.Bones = new BillyData.Bone[boneRecords.Count];
 
             var vertices = new List<Vector3>();
@@ -59,7 +59,7 @@ namespace BillyCommando
                 float F(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
                 int I(int i) => int.Parse(f[i], CultureInfo.InvariantCulture);
                 Vector3 V(int i) => new Vector3(F(i), F(i + 1), F(i + 2));
-                int B(int i) => f[i] == "-" ? -1 : d.boneIndex.TryGetValue(f[i], out var b) ? b : throw new FormatException("unknown bone " + f[i]);
+                int B(int i) => f[i] == "-" ? -1 : d.BoneIndex.TryGetValue(f[i], out var b) ? b : throw new FormatException("unknown bone " + f[i]);
                 int Side(int i) => I(i) == 0 || I(i) == 1 ? I(i) : throw new FormatException("side must be 0 or 1");
                 try
                 {

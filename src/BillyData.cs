@@ -39,7 +39,7 @@ namespace BillyCommando
             public float Radius;
         }
 
-        internal readonly Dictionary<string, int> boneIndex = new Dictionary<string, int>();
+        internal readonly Dictionary<string, int> BoneIndex = new Dictionary<string, int>();
         internal Bone[] Bones;
         internal Mesh Body;
         internal string[] SubmeshTextures;
@@ -50,6 +50,6 @@ namespace BillyCommando
         internal (int a, int b, float length)[] Links;
         internal Capsule[] Colliders;
 
-        internal int this[string boneName] => boneIndex.TryGetValue(boneName, out var i) ? i : -1;
+        internal int this[string boneName] => BoneIndex.TryGetValue(boneName, out var i) ? i : -1;
     }
 }
